@@ -1,0 +1,36 @@
+using System.IO;
+using System.Runtime.Serialization;
+using System.Text;
+
+namespace PriviTo.Abstractions.Core
+{
+    internal abstract class Serializer<T>
+    {
+        /// <summary>
+        /// Creates a new DataContractSerializer on each call. The stream is read here but not
+        /// disposed.
+        /// </summary>
+        public T Deserialize(Stream resource)
+        {
+            T deserializedResource;
+            deserializedResource = default;
+
+            DataContractSerializer dataContractSer = new DataContractSerializer(typeof(T));
+            deserializedResource = (T)dataContractSer.ReadObject(resource);
+            return deserializedResource;
+        }
+
+        public T Deserialize(string resource)
+        {
+            T deserializedResource;
+            deserializedResource = default;
+
+            // The string is encoded as UTF-8 bytes and parsed as a stream.
+            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(resource)))
+            {
+                deserializedResource = Deserialize(stream);
+            }
+            return deserializedResource;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace PriviTo.Abstractions.JALRAVODevice
+{
+    public class SimulationConnectionProtocolChangeArgs : EventArgs
+    {
+        public SimulationConnectionProtocol ConnectionProtocol { get; }
+
+        /// <summary>
+        /// Only library code constructs it. It stores the protocol that is passed in.
+        /// </summary>
+        internal SimulationConnectionProtocolChangeArgs(SimulationConnectionProtocol connectionState)
+        {
+            this.ConnectionProtocol = connectionState;
+        }
+    }
+}
