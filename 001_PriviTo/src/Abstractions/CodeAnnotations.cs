@@ -103,6 +103,16 @@ namespace PriviTo.Abstractions
     }
 
     /// <summary>
+    /// Indicates that the value of the marked element can never be null.
+    /// </summary>
+    [AttributeUsage(
+        AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+        AttributeTargets.Delegate | AttributeTargets.Field)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
+
+    /// <summary>
     /// Indicates that a delegate or enumerable passed as the marked parameter
     /// is used only while the method runs and is not stored.
     /// </summary>

@@ -97,6 +97,45 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
             return AbstractWrite(startAddress, values);
         }
 
+        /// <summary>
+        /// Writes the save command with the communication timeout raised to timeoutMilliseconds for
+        /// this one write. False when the controller did not acknowledge in time.
+        /// </summary>
+        public async Task<bool> SaveToFlash(ushort address, short value, int timeoutMilliseconds)
+        {
+            double oldTimeout = CommunicationTimeout;
+            CommunicationTimeout = timeoutMilliseconds / 1000.0;
+            try
+            {
+                await Write(address, value);
+                return true;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+            finally
+            {
+                CommunicationTimeout = oldTimeout;
+            }
+        }
+
+        /// <summary>
+        /// Writes the command that restarts the controller into its bootloader. The controller may
+        /// restart before it replies, so a timeout here is expected; the bootloader session that
+        /// follows finds out whether it answers.
+        /// </summary>
+        public async Task JumpToBootloader(ushort address, short value)
+        {
+            try
+            {
+                await Write(address, value);
+            }
+            catch (TimeoutException)
+            {
+            }
+        }
+
         public async Task<bool> Connect(UartBaudrate baudrate)
         {
             // Baudrate is stored even if Connect then returns false, for example when the device

@@ -1,0 +1,8 @@
+namespace PriviTo.Abstractions.Enumerations
+{
+    public enum JALRAVODeviceType
+    {
+        SERIAL,
+        SIMULATION
+    }
+}
