@@ -219,7 +219,7 @@ namespace LittleUpdaterTool.Abstract.Sequences
                     // The poll loop ends only on a successful read or when the connection drops,
                     // and a drop throws OperationCanceledException, which the caller does not
                     // catch.
-                    while (jalravoDevice.ConnectionState == Connected)
+                    while (jalravoDevice.ConnectionState == CONNECTED)
                     {
                         try
                         {

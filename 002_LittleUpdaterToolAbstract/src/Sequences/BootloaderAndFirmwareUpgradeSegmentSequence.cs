@@ -265,7 +265,7 @@ namespace LittleUpdaterTool.Abstract.Sequences
                     // The loop returns once the restarted controller answers a read; if the
                     // connection drops, OperationCanceledException is thrown and not caught by
                     // RunUpgradeSequence.
-                    while (jalravoDevice.ConnectionState == Connected)
+                    while (jalravoDevice.ConnectionState == CONNECTED)
                     {
                         try
                         {

@@ -1,0 +1,7 @@
+using System.ComponentModel;
+
+namespace LittleUpdaterTool.Abstract.ViewModels;
+
+public interface IBaseViewModel : INotifyPropertyChanged { }
+
+public interface IMainViewModel : IBaseViewModel { }
