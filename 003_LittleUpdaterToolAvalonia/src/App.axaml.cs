@@ -3,7 +3,6 @@ using Autofac;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using LittleUpdaterTool.Abstract.Models;
@@ -13,8 +12,8 @@ using LittleUpdaterTool.Abstract.ViewModels;
 using LittleUpdaterTool.Avalonia.Model;
 using LittleUpdaterTool.Avalonia.Sequences;
 using LittleUpdaterTool.Avalonia.Services;
-using LittleUpdaterTool.Avalonia.ViewModels;
 using LittleUpdaterTool.Avalonia.Views;
+using PriviTo.Abstractions.JALRAVODeviceRepository;
 
 namespace LittleUpdaterTool.Avalonia;
 
@@ -57,9 +56,6 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        // Drops the first registered data validator so binding validation is not reported twice
-        // alongside the toolkit's own validation.
-        BindingPlugins.DataValidators.RemoveAt(0);
         // The communication library is only licensed at run time, so the designer previewer never
         // touches device hardware.
         if (!Design.IsDesignMode)
@@ -121,6 +117,8 @@ public class App : Application
         // resolved view model and sequence.
         builder.RegisterType<SequencesRepositoryModel>().As<ISequencesRepositoryModel>().SingleInstance();
         builder.RegisterType<FullUpgradeSequencingModel>().As<IFullUpgradeSequencingModel>().SingleInstance();
+        // Read when the sequencing model is first resolved, after the licence Init.
+        builder.Register(_ => PriviTo.JalravoCommunication.CurrentRepository).As<IJalravoDeviceRepository>();
         builder.RegisterType<AvaloniaPreferencesModel>().As<IAvaloniaPreferencesModel>().SingleInstance();
         // Registered per dependency, so each resolve creates a new view model; only the one
         // resolved at start-up is bound to the view.

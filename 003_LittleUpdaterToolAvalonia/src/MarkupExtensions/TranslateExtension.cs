@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
+using Avalonia.Metadata;
 using LittleUpdaterTool.Avalonia.Localization;
 
 namespace LittleUpdaterTool.Avalonia.MarkupExtensions;

@@ -55,11 +55,11 @@ public class AvaloniaUserInterfaceService : IUserInterfaceService
             case ProgressStyle.Hide:
                 progressBar.IsVisible = false;
                 break;
-            case ProgressStyle.ShowIndeterminate:
+            case ProgressStyle.Indeterminate:
                 progressBar.IsIndeterminate = true;
                 progressBar.IsVisible = true;
                 break;
-            case ProgressStyle.ShowDeterminate:
+            case ProgressStyle.Determinate:
                 progressBar.IsIndeterminate = false;
                 progressBar.IsVisible = true;
                 break;
