@@ -1,3 +1,5 @@
+using System.Xml.Serialization;
+
 namespace LittleUpdaterTool.Abstract.Core;
 
 /// <summary>
@@ -10,4 +12,5 @@ public class SerializableParameter
     public short Value { get; set; }
 }
 
+[XmlRoot("ArrayOfSerializableParameters")]
 public class ArrayOfSerializableParameters : List<SerializableParameter> { }
