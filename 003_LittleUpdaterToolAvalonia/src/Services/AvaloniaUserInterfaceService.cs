@@ -44,7 +44,7 @@ public class AvaloniaUserInterfaceService : IUserInterfaceService
     }
 
     /// <summary>
-    /// Hide leaves IsIndeterminate as it was, so showing again keeps the previous mode until a Show
+    /// Hide leaves IsIndeterminate as it was, so showing again keeps the previous mode until another
     /// style is set.
     /// </summary>
     public void SetProgressStyle(ProgressStyle style)
