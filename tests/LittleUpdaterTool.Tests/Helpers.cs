@@ -4,6 +4,9 @@ using PriviTo;
 using PriviTo.Abstractions.JALRAVODevice;
 using PriviTo.Abstractions.JALRAVODeviceRepository;
 
+// The string resources' culture and the preferences file are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LittleUpdaterTool.Tests;
 
 /// <summary>

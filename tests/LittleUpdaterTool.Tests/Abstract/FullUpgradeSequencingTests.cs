@@ -116,7 +116,7 @@ public class FullUpgradeSequencingTests
         Assert.False(viewModel.AttemptRecoverWithBootloaderUpgrade.CanExecute(null));
 
         viewModel.AttemptRecoverWithFirmwareUpgrade.Execute(null);
-        while (viewModel.IsSequenceRunning) await Task.Delay(10);
+        for (int i = 0; i < 500 && viewModel.IsSequenceRunning; i++) await Task.Delay(10);
         Assert.False(viewModel.AttemptRecoverWithFirmwareUpgrade.CanExecute(null));
         Assert.True(viewModel.BeginUpgradeSequenceCommand.CanExecute(null));
     }

@@ -4,8 +4,6 @@ using LittleUpdaterTool.Abstract.Sequences;
 using LittleUpdaterTool.Abstract.Extensions;
 using PriviTo.Abstractions.JALRAVODevice.Common;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace LittleUpdaterTool.Tests.Abstract;
 
 /// <summary>
