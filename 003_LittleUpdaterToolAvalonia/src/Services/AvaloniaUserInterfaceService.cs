@@ -71,7 +71,7 @@ public class AvaloniaUserInterfaceService : IUserInterfaceService
     public async Task AlertAsync(string message, string title, string ok)
     {
         // Example of MessageBox found here https://docs.avaloniaui.net/docs/guides/showing-a-message-box
-        await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner).ShowAsPopupAsync(App.Instance.MainView);
+        await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterOwner).ShowAsPopupAsync(App.Instance.MainView);
     }
 
     /// <summary>
@@ -80,6 +80,6 @@ public class AvaloniaUserInterfaceService : IUserInterfaceService
     public async Task<bool> ConfirmAsync(string message, string title, string yes, string no)
     {
         // Example of MessageBox found here https://docs.avaloniaui.net/docs/guides/showing-a-message-box
-        return (await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.YesNo, Icon.None, WindowStartupLocation.CenterOwner).ShowAsPopupAsync(App.Instance.MainView)) is ButtonResult.Yes;
+        return (await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.YesNo, Icon.None, windowStartupLocation: WindowStartupLocation.CenterOwner).ShowAsPopupAsync(App.Instance.MainView)) is ButtonResult.Yes;
     }
 }

@@ -46,7 +46,7 @@ namespace LittleUpdaterTool.Avalonia.Views
         private async void MenuItem_OnClick(object? sender, RoutedEventArgs e)
         {
             await MessageBoxManager
-                .GetMessageBoxStandard("About", $"Version {Assembly.GetExecutingAssembly().GetName().Version}", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterOwner)
+                .GetMessageBoxStandard("About", $"Version {Assembly.GetExecutingAssembly().GetName().Version}", ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterOwner)
                 .ShowAsPopupAsync(this);
         }
     }
