@@ -10,13 +10,14 @@ using PriviTo.Abstractions.JALRAVODeviceRepository;
 namespace LittleUpdaterTool.Tests;
 
 /// <summary>
-/// Records what the user is told; a confirmation is answered with Answer.
+/// Records what the user is told and the last progress style; a confirmation is answered with Answer.
 /// </summary>
 public class RecordingUserInterfaceService : IUserInterfaceService
 {
     public List<string> Statuses { get; } = new();
     public List<string> Alerts { get; } = new();
     public bool Answer { get; set; }
+    public ProgressStyle? Progress { get; private set; }
     public event Action<string>? StatusReported;
 
     public void ReportStatusMessage(Func<string> messageFactory)
@@ -28,7 +29,7 @@ public class RecordingUserInterfaceService : IUserInterfaceService
 
     public void ReportProgress(double progress) { }
 
-    public void SetProgressStyle(ProgressStyle style) { }
+    public void SetProgressStyle(ProgressStyle style) => Progress = style;
 
     public Task AlertAsync(string message, string title, string ok)
     {

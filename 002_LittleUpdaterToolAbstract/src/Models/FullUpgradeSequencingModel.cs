@@ -1,3 +1,4 @@
+using LittleUpdaterTool.Abstract.Enums;
 using LittleUpdaterTool.Abstract.Resources;
 using LittleUpdaterTool.Abstract.Sequences;
 using LittleUpdaterTool.Abstract.Sequences.Base;
@@ -92,9 +93,9 @@ public class FullUpgradeSequencingModel : IFullUpgradeSequencingModel
                 await device.Disconnect();
         }
 
-        if (state is Updated or Recovered)
-            _userInterfaceService.ReportStatusMessage(() => textOf(state));
-        else
+        _userInterfaceService.SetProgressStyle(ProgressStyle.Hide);
+        _userInterfaceService.ReportStatusMessage(() => textOf(state));
+        if (state is not (Updated or Recovered))
             await _userInterfaceService.AlertAsync(textOf(state) + detail, StringResources.label_Error, StringResources.interact_Ok);
         return state;
     }

@@ -1,4 +1,5 @@
 using LittleUpdaterTool.Abstract.Core;
+using LittleUpdaterTool.Abstract.Enums;
 using LittleUpdaterTool.Abstract.Models;
 using LittleUpdaterTool.Abstract.Resources;
 using LittleUpdaterTool.Abstract.Sequences.Base;
@@ -37,6 +38,7 @@ public class FullUpgradeSequencingTests
         Assert.Equal(UpgradeStateEnum.Updated, await update);
         Assert.Equal((6, 2, 3), (_controller.Writes.Single().Address, _controller.Writes.Single().Values[0], _controller.Writes.Single().Values[1]));
         Assert.Equal(StringResources.sentence_plugInNextController, _ui.Statuses.Last());
+        Assert.Equal(ProgressStyle.Hide, _ui.Progress);
         Assert.Empty(_ui.Alerts);
         Assert.Equal(JALRAVOConnectionState.DISCONNECTED, _controller.Device.ConnectionState);
     }
@@ -54,10 +56,12 @@ public class FullUpgradeSequencingTests
         Assert.Equal(UpgradeStateEnum.SequenceFailedDiscard, await _model.BeginUpdateSequence());
 
         Assert.Equal(new[] { StringResources.sentence_noSequenceFoundDiscard, StringResources.sentence_sequenceFailedDiscard }, _ui.Alerts);
+        Assert.Equal(StringResources.sentence_sequenceFailedDiscard, _ui.Statuses.Last());
+        Assert.Equal(ProgressStyle.Hide, _ui.Progress);
     }
 
     [Fact]
-    public async Task A_controller_waiting_in_its_bootloader_is_offered_recovery_and_recovered_on_request()
+    public async Task Recovery_is_offered_and_run_on_request_and_the_unlicensed_library_refuses_the_firmware_load()
     {
         _repository.RefreshSequences(Schema(Sequence(Parameters((1, 42)))));
         _devices.PlugIn(new BootloaderOnlyDevice());
@@ -73,7 +77,7 @@ public class FullUpgradeSequencingTests
 
         Assert.Equal(new[] { true, false }, offered);
         Assert.Contains(StringResources.sentence_ifRecoveryNeeded, _ui.Statuses);
-        Assert.StartsWith(StringResources.sentence_updatingFirmware, _ui.Statuses.Last());
+        Assert.Contains(_ui.Statuses, status => status.StartsWith(StringResources.sentence_updatingFirmware));
         Assert.StartsWith(StringResources.sentence_unknownError, _ui.Alerts.Single());
         Assert.Contains("license", _ui.Alerts.Single());
     }

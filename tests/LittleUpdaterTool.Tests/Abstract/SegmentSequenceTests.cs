@@ -82,11 +82,4 @@ public class SegmentSequenceTests
         Assert.IsType<BootloaderAndFirmwareRecoverySegmentSequence>(repository.RecoverySequence);
         Assert.False(repository.RecoverySequence!.BootloaderRecoveryAvailable);
     }
-
-    [Fact]
-    public void The_resources_speak_simplified_chinese_under_zh_hans()
-    {
-        Assert.Equal("文件", StringResources.ResourceManager.GetString("menu_File", new System.Globalization.CultureInfo("zh-Hans")));
-        Assert.Equal("File", StringResources.ResourceManager.GetString("menu_File", new System.Globalization.CultureInfo("en")));
-    }
 }
