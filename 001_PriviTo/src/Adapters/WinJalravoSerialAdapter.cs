@@ -15,7 +15,15 @@ namespace PriviTo.Adapters;
 /// </summary>
 internal class WinJalravoSerialAdapter : AbstractSerialAdapter
 {
-    public override IReadOnlyCollection<IJalravoGenericDevice> Devices => _devices;
+    public override IReadOnlyCollection<IJalravoGenericDevice> Devices
+    {
+        get
+        {
+            // A snapshot taken under the refresh lock, since watcher threads change the list.
+            lock (_devices)
+                return _devices.ToArray();
+        }
+    }
 
     private readonly List<WinJalravoSerialDevice> _devices = new();
 

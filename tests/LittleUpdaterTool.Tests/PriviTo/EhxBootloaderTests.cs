@@ -13,7 +13,7 @@ public class EhxBootloaderTests
 {
     private static readonly string[] Records = { ":020000040001F9", ":04001000ABCD1234C2", ":00000001FF" };
 
-    private readonly List<byte[]> _erases = new(), _programs = new();
+    private readonly List<byte[]> _erases = new(), _programs = new(), _unlocks = new();
     private readonly List<double> _progress = new();
     private int _resets;
 
@@ -36,6 +36,9 @@ public class EhxBootloaderTests
 
         await bootload(ehx, unlockStatus: 0);
 
+        // Standard XTEA (logical shifts) with the all-ones access key: the seed 01..08 decoded,
+        // inverted and encoded again.
+        Assert.Equal(Convert.FromHexString("1C0C7AF4F918DF31"), _unlocks.Single()[..8]);
         Assert.Equal(new byte[] { 0x00, 0x03 }, _erases.Single()[..2]);
         var program = _programs.Single();
         Assert.Equal(new byte[] { 0x00, 0x01, 0x00, 0x10, 0xAB, 0xCD, 0x12, 0x34 }, program[..8]);
@@ -68,7 +71,7 @@ public class EhxBootloaderTests
                 5 when frame[0] == 0xDC => new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 0xDC },
                 5 when frame[0] == 0xD7 => new byte[] { 0x02, 0x00, 0xD7 },
                 5 when frame[0] == 0xD8 => record(ref _resets, new byte[] { 0xD8 }),
-                13 when frame[8] == 0xD4 => new byte[] { 0, (byte)unlockStatus, 0xD4 },
+                13 when frame[8] == 0xD4 => add(_unlocks, frame, new byte[] { 0, (byte)unlockStatus, 0xD4 }),
                 7 when frame[2] == 0xD1 => add(_erases, frame, new byte[] { 0, 0, 0xD1 }),
                 _ when frame[^5] == 0xD5 => add(_programs, frame, new byte[] { 0, 0, 0, 0, 0, 0, 0xD5 }),
                 _ => throw new InvalidOperationException("unexpected frame")

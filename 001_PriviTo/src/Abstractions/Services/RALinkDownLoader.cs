@@ -448,9 +448,9 @@ internal class RaLinkDownLoader
 
             byte n = Constants.NUM_ITERATIONS;
             while (n > 0)  {
-                v0 = (int)(v0 + ((((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + _xteaKey[(int)(sum & 3)])));
+                v0 = (int)(v0 + ((((v1 << 4) ^ (v1 >>> 5)) + v1) ^ (sum + _xteaKey[(int)(sum & 3)])));
                 sum += Constants.DELTA;
-                v1 = (int)(v1 + ((((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + _xteaKey[(int)((sum >> 11) & 3)])));
+                v1 = (int)(v1 + ((((v0 << 4) ^ (v0 >>> 5)) + v0) ^ (sum + _xteaKey[(int)((sum >> 11) & 3)])));
                 n--;
             }
 
@@ -481,9 +481,9 @@ internal class RaLinkDownLoader
             while (sum != 0) {
                 // The casts to uint make the right shift logical, so key-index selection matches
                 // encoding even when sum is negative.
-                v1 -= (int)((((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + _xteaKey[((int)(((uint)sum) >> 11) & 3U)]));
+                v1 -= (int)((((v0 << 4) ^ (v0 >>> 5)) + v0) ^ (sum + _xteaKey[((int)(((uint)sum) >> 11) & 3U)]));
                 sum -= Constants.DELTA;
-                v0 -= (int)((((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + _xteaKey[((int)(((uint)sum) & 3U))]));
+                v0 -= (int)((((v1 << 4) ^ (v1 >>> 5)) + v1) ^ (sum + _xteaKey[((int)(((uint)sum) & 3U))]));
             }
 
             data[i] = (ushort)(v0 >> 16);

@@ -135,7 +135,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 					throw new TimeoutException();
 				}
 
-                // The response wraps the shared buffer, which the next Send clears.
+                // The response copies the shared buffer, which the next Send clears.
                 return new ResponsePacket(_receivedBytes);
             }
             catch (Exception e)

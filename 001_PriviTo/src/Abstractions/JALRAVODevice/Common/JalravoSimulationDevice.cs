@@ -107,6 +107,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 			}
 			catch (TaskCanceledException) { }
 			
+			_connectionCancellationToken.Dispose();
 			_connectionCancellationToken = null;
 
 			if (ConnectionState != JALRAVOConnectionState.CONNECTING)
