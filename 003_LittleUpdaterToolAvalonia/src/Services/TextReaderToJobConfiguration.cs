@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using LittleUpdaterTool.Abstract.Core;
 using LittleUpdaterTool.Avalonia.Core;
@@ -202,10 +203,10 @@ public class TextReaderToJobConfiguration : ITextReaderToJobConfiguration
                     return new BootloaderAndFirmwareJob()
                     {
                         FirmwareFilePath = values.TryGetValue("firmware_file", out var fwFile) ? fwFile : "",
-                        FirmwareVersion = !values.TryGetValue("firmware_version", out var fwVersion) ? (short)0 : short.TryParse(fwVersion, out var fwShortVersion) ? fwShortVersion : (short)(double.Parse(fwVersion) * 1000),
+                        FirmwareVersion = !values.TryGetValue("firmware_version", out var fwVersion) ? (short)0 : short.TryParse(fwVersion, out var fwShortVersion) ? fwShortVersion : (short)(decimal.Parse(fwVersion, CultureInfo.InvariantCulture) * 1000),
                         FirmwarePatch = values.TryGetValue("firmware_patch", out var fwPatch) ? short.Parse(fwPatch) : (short)0,
                         BootloaderFilePath = values.TryGetValue("bootloader_file", out var btlFile) ? btlFile : "",
-                        BootloaderVersion = !values.TryGetValue("bootloader_version", out var btlVersion) ? (short)0 : short.TryParse(btlVersion, out var btlShortVersion) ? btlShortVersion : (short)(double.Parse(btlVersion) * 1000),
+                        BootloaderVersion = !values.TryGetValue("bootloader_version", out var btlVersion) ? (short)0 : short.TryParse(btlVersion, out var btlShortVersion) ? btlShortVersion : (short)(decimal.Parse(btlVersion, CultureInfo.InvariantCulture) * 1000),
                         UpgraderFilePath = values.TryGetValue("upgrader_file", out var upgraderFile) ? upgraderFile : "",
                     };
                 }

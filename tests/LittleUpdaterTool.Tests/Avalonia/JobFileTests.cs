@@ -1,3 +1,4 @@
+using System.Globalization;
 using Autofac;
 using LittleUpdaterTool.Abstract.Core;
 using LittleUpdaterTool.Abstract.Models;
@@ -82,6 +83,20 @@ public class JobFileTests : IDisposable
         Assert.Equal("contents of upgrader.ehx", read(withBootloader.BootloaderUpgraderData));
         Assert.Equal("509=31920", parameters(segments[6]));
         Assert.Equal("509=0", parameters(segments[7]));
+
+        // Decimal versions count thousandths exactly, whatever the machine's culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var decimals = Build(JobFile.Replace("1.5", "1.015").Replace("bootloader_version: 2", "bootloader_version: 1.001")).SequenceSchemas.Single().SequenceSegments;
+            Assert.Equal(1015, ((BootloaderAndFirmwareUpgradeSegmentSchema)decimals[4]).BootloaderAndFirmwareUpgradeData.FirmwareVersion);
+            Assert.Equal(1001, ((BootloaderAndFirmwareUpgradeSegmentSchema)decimals[5]).BootloaderAndFirmwareUpgradeData.BootloaderVersion);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
