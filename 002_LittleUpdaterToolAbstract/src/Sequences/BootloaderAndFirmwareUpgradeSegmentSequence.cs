@@ -231,7 +231,7 @@ namespace LittleUpdaterTool.Abstract.Sequences
             _userInterfaceService.ReportStatusMessage(() => StringResources.sentence_updatingFirmware + "\n\n" + StringResources.sentence_DoNotTurnOffEmphasized);
             // Bar style: when a jump is needed the bar stays indeterminate until the jump ends;
             // otherwise it is set to determinate here.
-            _userInterfaceService.SetProgressStyle(isJumpToBootloadRequired ? Determinate : Indeterminate);
+            _userInterfaceService.SetProgressStyle(isJumpToBootloadRequired ? Indeterminate : Determinate);
             _userInterfaceService.ReportProgress(0.0);
 
             while (true)

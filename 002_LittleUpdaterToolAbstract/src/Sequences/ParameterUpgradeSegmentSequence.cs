@@ -33,13 +33,13 @@ public class ParameterUpgradeSegmentSequence : BaseUpgradeSegmentSequence, IPara
         //then we can write each set as a burst and report the progress.
             
         var currentBunch = new List<SerializableParameter>();
-        var bunches = new List<List<SerializableParameter>> { currentBunch };
+        var bunches = new List<List<SerializableParameter>>();
         foreach (var parameter in _parameters)
         {
             // A new bunch starts whenever the address is not exactly one past the previous one,
             // e.g. addresses 10, 11, 12, 20 give bunches [10..12] and [20]. Out-of-order or
-            // repeated addresses also start a new bunch.
-            if (currentBunch.Count != 0 && currentBunch.Last().Address != parameter.Address - 1)
+            // repeated addresses also start a new bunch. No parameters give no bunch.
+            if (currentBunch.Count == 0 || currentBunch.Last().Address != parameter.Address - 1)
             {
                 currentBunch = new List<SerializableParameter>();
                 bunches.Add(currentBunch);
@@ -55,9 +55,9 @@ public class ParameterUpgradeSegmentSequence : BaseUpgradeSegmentSequence, IPara
             // Each burst starts at the first address of its bunch and carries the values in list
             // order, so that order must match the ascending addresses.
             await jalravoDevice.Write(bunches[bunchIndex].First().Address, bunches[bunchIndex].Select(x => x.Value));
-            // Progress is reported after each write as index over count, e.g. 4 bunches report 0,
-            // 0.25, 0.5, 0.75.
-            _userInterfaceService.ReportProgress((double)bunchIndex / bunches.Count);
+            // Progress is reported after each write as writes done over count, e.g. 4 bunches
+            // report 0.25, 0.5, 0.75, 1.
+            _userInterfaceService.ReportProgress((double)(bunchIndex + 1) / bunches.Count);
         }
 
         return true;
