@@ -32,20 +32,20 @@ internal class WinJalravoSerialAdapter : AbstractSerialAdapter
         try
         {
             // In Win32_DeviceChangeEvent, EventType 2 is device arrival and 3 is removal.
-            var insertWatcher = new WqlEventQuery
+            var insertQuery = new WqlEventQuery
                 ("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2");
 
-            var removeWatcher = new WqlEventQuery
+            var removeQuery = new WqlEventQuery
                 ("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 3");
 
-            var insertInterceptor = new ManagementEventWatcher(insertWatcher);
-            var removeInterceptor = new ManagementEventWatcher(removeWatcher);
+            var insertWatcher = new ManagementEventWatcher(insertQuery);
+            var removeWatcher = new ManagementEventWatcher(removeQuery);
 
-            insertInterceptor.EventArrived += (sender, eventArgs) => refreshSerialDevices();
-            removeInterceptor.EventArrived += (sender, eventArgs) => refreshSerialDevices();
+            insertWatcher.EventArrived += (sender, eventArgs) => refreshSerialDevices();
+            removeWatcher.EventArrived += (sender, eventArgs) => refreshSerialDevices();
 
-            insertInterceptor.Start();
-            removeInterceptor.Start();
+            insertWatcher.Start();
+            removeWatcher.Start();
         }
         catch (ManagementException x)
         {

@@ -22,7 +22,7 @@ internal class WinJalravoSerialDevice : AbstractJalravoSerialDevice
     {
         // 115200 baud with no parity. Data bits and stop bits keep the SerialPort defaults of 8
         // and one.
-        _port = new SerialPort(portName, 115200, Parity.None);
+        _port = new SerialPort(portName, (int)UartBaudrate.BAUD_115p2k, Parity.None);
     }
 
     public override string Name => _port.PortName;

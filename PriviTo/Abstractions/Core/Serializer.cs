@@ -12,25 +12,17 @@ namespace PriviTo.Abstractions.Core
         /// </summary>
         public T Deserialize(Stream resource)
         {
-            T deserializedResource;
-            deserializedResource = default;
-
             DataContractSerializer dataContractSer = new DataContractSerializer(typeof(T));
-            deserializedResource = (T)dataContractSer.ReadObject(resource);
-            return deserializedResource;
+            return (T)dataContractSer.ReadObject(resource);
         }
 
         public T Deserialize(string resource)
         {
-            T deserializedResource;
-            deserializedResource = default;
-
             // The string is encoded as UTF-8 bytes and parsed as a stream.
             using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(resource)))
             {
-                deserializedResource = Deserialize(stream);
+                return Deserialize(stream);
             }
-            return deserializedResource;
         }
     }
 }

@@ -32,9 +32,8 @@ namespace PriviTo.Abstractions.Ehx
         /// </summary>
         public string DecodedData()
         {
-            byte[] decStr = Convert.FromBase64String(Data);
-            string decDataString = Encoding.UTF8.GetString(decStr, 0, decStr.Length);
-            return decDataString;
+            byte[] decodedBytes = Convert.FromBase64String(Data);
+            return Encoding.UTF8.GetString(decodedBytes, 0, decodedBytes.Length);
         }
     }
 }

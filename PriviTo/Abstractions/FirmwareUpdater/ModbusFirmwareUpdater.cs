@@ -8,13 +8,13 @@ namespace PriviTo.Abstractions.FirmwareUpdater;
 internal class ModbusFirmwareUpdater {
 
     private readonly IProgress<double> _progressReport;
-    private readonly EhxData            _ehexData;
+    private readonly EhxData            _ehxData;
     private CancellationToken _cancellationToken;
     private readonly Func<byte[], Task<byte[]>> _transaction;
 
-    public ModbusFirmwareUpdater(IProgress<double> progressReport, EhxData ehexData, CancellationToken cancellationToken, Func<byte[], Task<byte[]>> transaction) {
+    public ModbusFirmwareUpdater(IProgress<double> progressReport, EhxData ehxData, CancellationToken cancellationToken, Func<byte[], Task<byte[]>> transaction) {
         _progressReport     = progressReport;
-        _ehexData = ehexData;
+        _ehxData = ehxData;
         _cancellationToken = cancellationToken;
         _transaction = transaction;
     }
@@ -28,7 +28,7 @@ internal class ModbusFirmwareUpdater {
 
         // The sector mask is stored as a hexadecimal string. For example, "3F" selects sectors A
         // through F.
-        int mask = Convert.ToInt32( _ehexData.sectormask , 16);
+        int mask = Convert.ToInt32( _ehxData.sectormask , 16);
         raLinkDownloader.SetMask( mask);
 
         _cancellationToken.ThrowIfCancellationRequested();
@@ -37,14 +37,14 @@ internal class ModbusFirmwareUpdater {
         // Short pause after erasing, before the first program packet. It is also cancellable.
         await Task.Delay( TimeSpan.FromSeconds(0.2),_cancellationToken);
 
-        for(int index = 0; index < _ehexData.hex.DocumentNodes.Count; index++) {
+        for(int index = 0; index < _ehxData.hex.DocumentNodes.Count; index++) {
 
             _cancellationToken.ThrowIfCancellationRequested();
 
             // The reported fraction runs from 0 up to (n-1)/n. It never reaches 1.0 here.
-            _progressReport?.Report( ( (double)index / _ehexData.hex.DocumentNodes.Count ));
+            _progressReport?.Report( ( (double)index / _ehxData.hex.DocumentNodes.Count ));
 
-            IntelHexRecord line = _ehexData.hex.DocumentNodes[index];
+            IntelHexRecord line = _ehxData.hex.DocumentNodes[index];
             try {
                 await raLinkDownloader.WriteIntelHexLine( Encoding.UTF8.GetBytes( line.Data));
             } catch {

@@ -9,9 +9,9 @@ namespace PriviTo.Abstractions.JALRAVODevice
         /// <summary>
         /// Only library code constructs it. It stores the protocol that is passed in.
         /// </summary>
-        internal SimulationConnectionProtocolChangeArgs(SimulationConnectionProtocol connectionState)
+        internal SimulationConnectionProtocolChangeArgs(SimulationConnectionProtocol connectionProtocol)
         {
-            this.ConnectionProtocol = connectionState;
+            this.ConnectionProtocol = connectionProtocol;
         }
     }
 }

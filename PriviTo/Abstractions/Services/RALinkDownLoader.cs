@@ -120,12 +120,12 @@ internal class RaLinkDownLoader
 
 
 
-        RemoteEchoResponse = new byte[5];
-        RemoteGetChipIdResponse = new byte[9];
-        RemoteGetSeedResponse = new byte[13];
-        RemoteUnlockFlashResponse = new byte[7];
-        RemoteGetFlashApiVersionResponse = new byte[7];
-        RemoteEraseFlashResponse = new byte[7];
+        RemoteEchoResponse = new byte[Constants.REMOTE_ECHO_CMD_SIZE_RESPONSE];
+        RemoteGetChipIdResponse = new byte[Constants.REMOTE_GET_CHIP_ID_CMD_SIZE_RESPONSE];
+        RemoteGetSeedResponse = new byte[Constants.REMOTE_GET_SEED_CMD_SIZE_RESPONSE];
+        RemoteUnlockFlashResponse = new byte[Constants.REMOTE_UNLOCK_FLASH_CMD_SIZE_RESPONSE];
+        RemoteGetFlashApiVersionResponse = new byte[Constants.REMOTE_GET_FLASH_API_VER_CMD_SIZE_RESPONSE];
+        RemoteEraseFlashResponse = new byte[Constants.REMOTE_ERASE_FLASH_CMD_SIZE_RESPONSE];
 
         _xteaKey = new uint[4];
         _seed = new ushort[4];
@@ -162,7 +162,7 @@ internal class RaLinkDownLoader
         int retries = 2;
         do {
             try {
-                RemoteEchoResponse = await RaLinkTransaction(Constants.RemoteEchoCmd, 5);
+                RemoteEchoResponse = await RaLinkTransaction(Constants.RemoteEchoCmd, Constants.REMOTE_ECHO_CMD_SIZE_RESPONSE);
                 break;
             } catch (Exception e) {
                 Debug.WriteLine(e);
@@ -173,14 +173,14 @@ internal class RaLinkDownLoader
         if (retries == 0)
             throw new RALinkException("Error in Remote Echo");
 
-        for (int iIndex = 0; iIndex < 5; iIndex++) {
+        for (int iIndex = 0; iIndex < Constants.REMOTE_ECHO_CMD_SIZE_RESPONSE; iIndex++) {
             Debug.WriteLine("RemoteEchoResponse {0}", RemoteEchoResponse[iIndex]);
         }
     }
 
 	private async Task remoteReset() {
         try {
-            await RaLinkTransaction(Constants.RemoteResetCmd, 5);
+            await RaLinkTransaction(Constants.RemoteResetCmd, Constants.REMOTE_RESET_CMD_SIZE_RESPONSE);
         } catch (Exception) {
             // Disregard errors here as if they are send the packet back
             // the board will no longer be in the bootloader anyway.
@@ -308,7 +308,7 @@ internal class RaLinkDownLoader
                     remoteProgramFlashCmd[j2 + 1] = (byte)((words[i]) & 0xFF);
                 }
 
-                remoteProgramFlashCmd[j2++] = (byte)(Constants.REMOTE_PROGR_FLASH32_CMD);
+                remoteProgramFlashCmd[j2++] = Constants.REMOTE_PROGR_FLASH32_CMD;
                 // The CRC covers the address, the data and the command byte, not the terminator.
                 ushort crc = getCRC(remoteProgramFlashCmd, 0, j2 - 1);
                 remoteProgramFlashCmd[j2++] = (byte)((crc >> 8) & 0xFF);
@@ -346,18 +346,18 @@ internal class RaLinkDownLoader
                     // In an 11-byte reply, bytes 4..5 hold the status: 0 means programmed, 1 means
                     // the device buffer is too small.
                     if (remoteProgramFlashResponse.Length == Constants.REMOTE_PROGR_FLASH32_CMD_SIZE_RESPONSE) {
-                        if ((ushort)((((ushort)remoteProgramFlashResponse[4]) << 8) +
+                        if ((ushort)((remoteProgramFlashResponse[4] << 8) +
                                       remoteProgramFlashResponse[5]) == 1) {
                             throw new RALinkException("Program flash buffer too small");
                         }
 
-                        if ((ushort)((((ushort)remoteProgramFlashResponse[4]) << 8) +
+                        if ((ushort)((remoteProgramFlashResponse[4] << 8) +
                                       remoteProgramFlashResponse[5]) == 0) {
                             return;
                         }
 
                         throw new RALinkException(
-                            $"Program flash Constants.FAIL status = {((((ushort)remoteProgramFlashResponse[4]) << 8) + remoteProgramFlashResponse[5])}");
+                            $"Program flash Constants.FAIL status = {((remoteProgramFlashResponse[4] << 8) + remoteProgramFlashResponse[5])}");
                     }
 
                     // Reached only when the transaction threw or the reply length was neither 9
@@ -611,10 +611,10 @@ internal class RaLinkDownLoader
             (ushort)((RemoteGetFlashApiVersionResponse[0] << 8) | RemoteGetFlashApiVersionResponse[1]);
 
         if (flashApiVersion != 0x0200 && flashApiVersion != 0x0100) {
-            throw new RALinkException($"Flash API version {(ushort)((RemoteGetFlashApiVersionResponse[0] << 8) | RemoteGetFlashApiVersionResponse[1])} Fail");
+            throw new RALinkException($"Flash API version {flashApiVersion} Fail");
         }
 
-        Debug.WriteLine("-Flash API version {0}: OK", ((ushort)((RemoteGetFlashApiVersionResponse[0] << 8) | RemoteGetFlashApiVersionResponse[1])));
+        Debug.WriteLine("-Flash API version {0}: OK", flashApiVersion);
     }
 
 	private async Task unlockFlash() {
@@ -653,7 +653,7 @@ internal class RaLinkDownLoader
         if (retries == 0)
             throw new RALinkException("Fatal com error after 2 retries");
 
-        for (int iIndex = 0; iIndex < 7; iIndex++) {
+        for (int iIndex = 0; iIndex < Constants.REMOTE_UNLOCK_FLASH_CMD_SIZE_RESPONSE; iIndex++) {
             Debug.WriteLine("RemoteUnlockFlashResponse {0}", RemoteUnlockFlashResponse[iIndex]);
         }
 
@@ -689,7 +689,7 @@ internal class RaLinkDownLoader
         if (retries == 0)
             throw new RALinkException("Get Seed Failed");
 
-        for (int iIndex = 0; iIndex < 13; iIndex++) {
+        for (int iIndex = 0; iIndex < Constants.REMOTE_GET_SEED_CMD_SIZE_RESPONSE; iIndex++) {
             Debug.WriteLine("RemoteGetSeedResponse {0}", RemoteGetSeedResponse[iIndex]);
         }
 
@@ -766,7 +766,7 @@ internal class RaLinkDownLoader
 
 
 
-        for (int iIndex = 0; iIndex < 9; iIndex++) {
+        for (int iIndex = 0; iIndex < Constants.REMOTE_GET_CHIP_ID_CMD_SIZE_RESPONSE; iIndex++) {
             Debug.WriteLine("RemoteGetChipIDResponse {0}", RemoteGetChipIdResponse[iIndex]);
         }
 

@@ -147,17 +147,17 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
         protected static byte[][] DataChunks(byte[] data, uint chunkSize)
         {
             uint currentPosition = 0;
-            var docs = new System.Collections.Generic.List<byte[]>();
+            var chunks = new System.Collections.Generic.List<byte[]>();
             while (currentPosition < data.Length)
             {
                 var sliceSize = (uint)Math.Min(chunkSize, data.Length - currentPosition);
-                var docData = new byte[sliceSize];
-                Array.Copy(data, currentPosition, docData, 0, sliceSize);
-                docs.Add(docData);
+                var chunk = new byte[sliceSize];
+                Array.Copy(data, currentPosition, chunk, 0, sliceSize);
+                chunks.Add(chunk);
                 currentPosition += sliceSize;
             }
 
-            return docs.ToArray();
+            return chunks.ToArray();
         }
     }
 }

@@ -67,7 +67,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 
         public abstract Task<bool> PingBootloader();
 
-        protected abstract Task AbstractBootloader(EhxData exhData, IProgress<double> progressReporter, CancellationToken cancellationToken);
+        protected abstract Task AbstractBootloader(EhxData ehxData, IProgress<double> progressReporter, CancellationToken cancellationToken);
         #endregion
 
         #region Public Methods

@@ -177,13 +177,13 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 
 			if (!await taskWaitForCompletionOrTimeout) throw new TimeoutException();
 
-			List<byte> recievedBytes = _receivedBytes.ToList();
+			List<byte> receivedBytes = _receivedBytes.ToList();
 			int realLength = _receivedBytes.Count;
-			for (var i = 1; i < recievedBytes.Count; i++)
+			for (var i = 1; i < receivedBytes.Count; i++)
 			{
-				if (recievedBytes[i - 1] == 255)
+				if (receivedBytes[i - 1] == 255)
 				{
-					if (recievedBytes[i] == 252 || recievedBytes[i] == 253 || recievedBytes[i] == 254)
+					if (receivedBytes[i] == 252 || receivedBytes[i] == 253 || receivedBytes[i] == 254)
 					{
 						realLength = i + 1;
 						break;
@@ -191,9 +191,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 				}
 			}
 
-			var returningBytes = recievedBytes.GetRange(0, realLength);
-
-			return returningBytes.ToArray();
+			return receivedBytes.GetRange(0, realLength).ToArray();
 		}
 
 		/// <summary>
@@ -226,19 +224,19 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 		/// </summary>
 		private bool EndOfStuffedBytesSequence()
 		{
-			byte temp = _receivedBytes.Last();
+			byte lastByte = _receivedBytes.Last();
 
 			switch (_currentState)
 			{
 				case SequenceState.Normal:
-					if (temp == 0xFF)
+					if (lastByte == 0xFF)
 						_currentState = SequenceState.EscapeSequence;
 					break;
 				case SequenceState.EscapeSequence:
 
 					_currentState = SequenceState.Normal;
 
-					switch (temp)
+					switch (lastByte)
 					{
 						case 0xFC:
 						case 0xFD:
@@ -311,7 +309,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 				throw new ConstraintException("Bootloader sequence is currently running");
 			}
 
-			var raLinkDownloader = new Services.RaLinkDownLoader(BootloadTransactByteStuffEnabled);
+			var raLinkDownloader = new RaLinkDownLoader(BootloadTransactByteStuffEnabled);
 
 			await _mutex.WaitAsync();
 			try
@@ -327,13 +325,13 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 		}
 
 		protected override async Task AbstractBootloader(
-			EhxData exhData, 
+			EhxData ehxData, 
 			IProgress<double> progressReporter,
 			CancellationToken cancellationToken)
 		{
 			var bootloader = new ModbusFirmwareUpdater(
 				progressReporter,
-				exhData, 
+				ehxData, 
 				cancellationToken,
 				BootloadTransactByteStuffEnabled);
 

@@ -21,7 +21,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 
             for (int index = 0; index < simulationName.Length; index += 2)
             {
-                double value = simulationName.ToCharArray()[index] * Math.Pow(31, index);
+                double value = simulationName[index] * Math.Pow(31, index);
                 hash += (ushort)value;
             }
 
@@ -84,7 +84,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 
 		public double ConnectionTime { private get; set; } = 0.5;
 
-		public double DisconnectionTime { private get; set; } = 0.1f;
+		public double DisconnectionTime { private get; set; } = 0.1;
 
 		/// <summary>
 		/// The connection succeeds if ConnectionTime elapses before ConnectionTimeout. If
@@ -142,7 +142,7 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
 		/// The simulated progress goes 0.01, 0.02, 0.03, then climbs in even steps per hex node,
 		/// ending just below 1.0.
 		/// </summary>
-		protected override async Task AbstractBootloader(EhxData exhData, IProgress<double> progressReporter, CancellationToken cancellationToken)
+		protected override async Task AbstractBootloader(EhxData ehxData, IProgress<double> progressReporter, CancellationToken cancellationToken)
 		{
 			progressReporter.Report(0.01);
 			await Task.Delay(100);
@@ -151,12 +151,12 @@ namespace PriviTo.Abstractions.JALRAVODevice.Common
             await Task.Delay(100);
 
             progressReporter.Report(0.03);
-			for (int i = 0; i < exhData.hex.DocumentNodes.Count; ++i)
+			for (int i = 0; i < ehxData.hex.DocumentNodes.Count; ++i)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 
 				await Task.Delay(5);
-				progressReporter.Report(0.03 + (i * 0.97) / exhData.hex.DocumentNodes.Count);
+				progressReporter.Report(0.03 + (i * 0.97) / ehxData.hex.DocumentNodes.Count);
 			}
 		}
 	}
