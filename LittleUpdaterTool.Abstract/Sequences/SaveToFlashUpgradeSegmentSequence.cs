@@ -12,7 +12,7 @@ namespace LittleUpdaterTool.Abstract.Sequences;
 /// </summary>
 public class SaveToFlashUpgradeSegmentSequence : BaseUpgradeSegmentSequence, ISaveToFlashUpgradeSegmentSequence
 {
-    //the save to flash  co mmand can time out sometimes without actually seizing up, so this sequence just handles that.
+    //the save to flash command can time out sometimes without actually seizing up, so this sequence just handles that.
 
     private readonly IUserInterfaceService _userInterfaceService;
 

@@ -27,7 +27,7 @@ public class ValidationSegmentSequence : BaseUpgradeSegmentSequence, IValidation
         _userInterfaceService.SetProgressStyle(ProgressStyle.Indeterminate);
         _userInterfaceService.ReportStatusMessage(() => $"{StringResources.sentence_checkingParameters}\n" +
                                                         $"\n" +
-                                                        $"{StringResources.sentence_DoNotTurnOffEmphasized}"); ;
+                                                        $"{StringResources.sentence_DoNotTurnOffEmphasized}");
 
         //we want to try and read these all in bursts for efficiency but also need to handle gaps where memory was not registered
         //so in this case we'll split the parameters into sets of ascending sequential addresses

@@ -29,12 +29,11 @@ public class TranslateExtension : MarkupExtension
     [DynamicDependency(DynamicallyAccessedMemberTypes.PublicProperties, typeof(AvaloniaTranslationManager))]
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        var binding = new Binding
+        return new Binding
         {
             Mode = BindingMode.OneWay,
             Path = "[" + Key + "]",
             Source = AvaloniaTranslationManager.Instance
         };
-        return binding;
     }
 }

@@ -38,14 +38,14 @@ public class AvaloniaRefreshSequenceRepositoryModelSequence : AbstractRefreshSeq
     /// </summary>
     protected override async Task CreateNewPlatformDetails()
     {
-        var jsonFileType = new FilePickerFileType("ZALDETIA config file")
+        var yamlFileType = new FilePickerFileType("ZALDETIA config file")
         {
             Patterns = new[] { "*.yml" }
         };
 
         var filesSelectOptions = new FilePickerOpenOptions
         {
-            FileTypeFilter = new[] { jsonFileType }
+            FileTypeFilter = new[] { yamlFileType }
         };
 
         // With no top level or storage provider a picker cannot be shown, so this fails hard.

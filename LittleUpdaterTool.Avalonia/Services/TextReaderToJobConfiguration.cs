@@ -230,8 +230,6 @@ public class TextReaderToJobConfiguration : ITextReaderToJobConfiguration
     {
         // Property names map to underscored YAML keys, for example KeyFilePath to key_file_path.
         var deserializer = new DeserializerBuilder().WithNamingConvention(UnderscoredNamingConvention.Instance).WithTypeConverter(new JobTypeConverter()).Build();
-        var jobConfig = deserializer.Deserialize<JobConfiguration>(raw);
-
-        return jobConfig;
+        return deserializer.Deserialize<JobConfiguration>(raw);
     }
 }

@@ -25,7 +25,7 @@ namespace LittleUpdaterTool.Avalonia.Views
         /// </summary>
         private void EnglishMenuItem_OnClick(object? sender, RoutedEventArgs e)
         {
-            ((IAvaloniaPreferencesModel)App.Instance.Container.Resolve(typeof(IAvaloniaPreferencesModel))).Culture =
+            App.Instance.Container.Resolve<IAvaloniaPreferencesModel>().Culture =
                 new CultureInfo("en");
         }
 
@@ -34,7 +34,7 @@ namespace LittleUpdaterTool.Avalonia.Views
         /// </summary>
         private void ChineseMenuItem_OnClick(object? sender, RoutedEventArgs e)
         {
-            ((IAvaloniaPreferencesModel)App.Instance.Container.Resolve(typeof(IAvaloniaPreferencesModel))).Culture =
+            App.Instance.Container.Resolve<IAvaloniaPreferencesModel>().Culture =
                 new CultureInfo("zh-Hans");
         }
 
